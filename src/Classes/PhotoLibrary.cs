@@ -1,0 +1,6 @@
+namespace PhotoLibrary
+{
+	public enum SortDirection{Ascending, Descending};
+
+	public enum FolderListPlacement{LeftSide, RightSide};
+}
