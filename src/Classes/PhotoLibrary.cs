@@ -1,6 +1,4 @@
 namespace PhotoLibrary
 {
 	public enum SortDirection{Ascending, Descending};
-
-	public enum FolderListPlacement{LeftSide, RightSide};
 }
