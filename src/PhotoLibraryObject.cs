@@ -472,12 +472,12 @@ namespace PhotoLibrary
                 item.Name = fiFile.Name;
 
                 if (!_islocalmachine)
-                    item.Url = Request.ApplicationPath + _photopath + "/" + fiFile.Name;
+                    item.Url = Request.ApplicationPath.TrimEnd('/') + _photopath + "/" + fiFile.Name;
                 else
                     item.Url = _photopath + "/" + fiFile.Name;
 
                 if (!_islocalmachine)
-                    item.ThumbUrl = Request.ApplicationPath + _photopath + "/" + _thumbname + "/" + fiFile.Name;
+                    item.ThumbUrl = Request.ApplicationPath.TrimEnd('/') + _photopath + "/" + _thumbname + "/" + fiFile.Name;
                 else
                     item.ThumbUrl = _photopath + "/" + _thumbname + "/" + fiFile.Name;
 
@@ -661,7 +661,7 @@ namespace PhotoLibrary
 
                     // Else simply load it for the final user...
                     if (!_islocalmachine)
-                        folder.ImageUrl = Request.ApplicationPath + _photopath + "/" + _foldername + "/" + di.Name + ".jpg";
+                        folder.ImageUrl = Request.ApplicationPath.TrimEnd('/') + _photopath + "/" + _foldername + "/" + di.Name + ".jpg";
                     else
                         folder.ImageUrl = _photopath + "/" + _foldername + "/" + di.Name + ".jpg";
 
