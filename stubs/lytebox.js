@@ -56,7 +56,7 @@
 
 	document.addEventListener('click', function (e)
 	{
-		var anchor = e.target.closest ? e.target.closest('a[rel^="lytebox"]') : null;
+		var anchor = e.target.closest('a[rel^="lytebox"]');
 		if (!anchor)
 			return;
 

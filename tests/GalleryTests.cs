@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -143,14 +142,7 @@ namespace PhotoLibrary.Tests
             string html = _site.Get("Default.aspx") + _site.Get("Default.aspx?p=/Holiday");
             var types = Regex.Matches(html, "/WebResource\\.axd\\?[^\"')\\s]*").Cast<Match>()
                 .Select(m => m.Value.Replace("&amp;", "&")).Distinct()
-                .Select(url =>
-                {
-                    using (WebClient client = new WebClient())
-                    {
-                        client.DownloadData(new Uri(_site.BaseUri, url));
-                        return client.ResponseHeaders["Content-Type"];
-                    }
-                }).ToList();
+                .Select(url => _site.ContentType(_site.BaseUri, url)).ToList();
 
             Assert.Equal(8, types.Count);
             Assert.Equal(6, types.Count(t => t.StartsWith("image/gif")));
@@ -170,13 +162,7 @@ namespace PhotoLibrary.Tests
 
             Assert.True(urls.Count >= 7);
             foreach (string url in urls)
-            {
-                using (WebClient client = new WebClient())
-                {
-                    client.DownloadData(new Uri(pageUri, url));
-                    Assert.Equal("image/jpeg", client.ResponseHeaders["Content-Type"]);
-                }
-            }
+                Assert.Equal("image/jpeg", _site.ContentType(pageUri, url));
         }
     }
 }

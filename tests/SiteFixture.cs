@@ -90,6 +90,16 @@ namespace PhotoLibrary.Tests
                 return client.DownloadString(new Uri(BaseUri, url));
         }
 
+        // Requests a url, as a browser resolves it against the page, and returns its content type
+        public string ContentType(Uri page, string url)
+        {
+            using (WebClient client = new WebClient())
+            {
+                client.DownloadData(new Uri(page, url));
+                return client.ResponseHeaders["Content-Type"];
+            }
+        }
+
         public void Dispose()
         {
             // serve.sh stops nginx and fastcgi-mono-server4 when it is ended
