@@ -395,7 +395,7 @@ namespace PhotoLibrary
                     for (int i = 0; i < PhotoList.Count; i++)
                     {
                         PhotoListItem item = (PhotoListItem)PhotoList[i];
-                        sOut.WriteLine("\t<photo" + " id=\"" + item.Name + "\"" + " name=\"\"" + " alt=\"\"" + " />");
+                        sOut.WriteLine("\t<photo" + " id=\"" + System.Security.SecurityElement.Escape(item.Name) + "\"" + " name=\"\"" + " alt=\"\"" + " />");
                     }
 
                     sOut.WriteLine("</album>");

@@ -92,9 +92,11 @@ namespace PhotoLibrary.Tests
         {
             string xml = Path.Combine(_site.Photos, "Xml", "photos.xml");
             _site.DrawPhoto("Xml/x1.jpg", 200, 200);
+            _site.DrawPhoto("Xml/x&0.jpg", 200, 200);
 
             _site.Get("Default.aspx?p=/Xml&GenerateXml=1");
             Assert.Contains("<photo id=\"x1.jpg\" name=\"\" alt=\"\" />", File.ReadAllText(xml));
+            Assert.Contains("<photo id=\"x&amp;0.jpg\" name=\"\" alt=\"\" />", File.ReadAllText(xml));
 
             File.WriteAllText(xml, File.ReadAllText(xml).Replace("name=\"\"", "name=\"First\""));
             _site.DrawPhoto("Xml/x2.jpg", 200, 200);

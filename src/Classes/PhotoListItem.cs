@@ -38,6 +38,8 @@ namespace PhotoLibrary
 			// Save the file
 			MemoryStream ms = new MemoryStream();
 			objThumb.Save(ms, ImageFormat.Jpeg);
+			objThumb.Dispose();
+			objFullImage.Dispose();
 
 			Byte[] imagebytes = new Byte[ms.Length];
 			ms.Position=0;
