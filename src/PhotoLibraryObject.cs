@@ -344,7 +344,6 @@ namespace PhotoLibrary
             XmlDocument docPhotos = new XmlDocument();
             docPhotos.XmlResolver = null;
             docPhotos.Load(_path + "/photos.xml");
-            XmlNodeList node = docPhotos.DocumentElement.ChildNodes;
             XmlNode dNode = docPhotos.SelectSingleNode("//album");
 
             // Loop thru the PhotoList and see if we have alt-descriptions predefined, if so load it
@@ -408,7 +407,6 @@ namespace PhotoLibrary
                     doc.XmlResolver = null;
                     doc.Load(_path + "/photos.xml");
 
-                    XmlNodeList node = doc.DocumentElement.ChildNodes;
                     XmlNode dNode = doc.SelectSingleNode("//album");
 
                     // File exists, load it and make it work with the new version
